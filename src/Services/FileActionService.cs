@@ -1,0 +1,5 @@
+namespace MediaCatalog.Services;
+
+public sealed class FileActionService
+{
+}
