@@ -1,4 +1,5 @@
 using MediaCatalog.Models;
+using MediaCatalog.Services;
 
 namespace MediaCatalog.Tests;
 
@@ -33,5 +34,114 @@ public class ScanTests
 
         var notes = files["notes.txt"];
         Assert.Equal(("Plum jam recipe", DateSourceKind.FileCreated), (notes.ContentSnippet, notes.DateSource));
+    }
+
+    [Fact]
+    public async Task DateStrategyCreatedAndModifiedPickTheFileDates()
+    {
+        using var catalog = await TestCatalog.CreateAsync(configure: s => s.DateStrategy = DateStrategy.Modified);
+        string path = Path.Combine(catalog.Folder, "photo.jpg");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "photo.jpg"), path);
+        File.SetLastWriteTimeUtc(path, new DateTime(2015, 1, 2, 3, 4, 5, DateTimeKind.Utc));
+
+        var source = await catalog.AddAndScanAsync();
+        var photo = Assert.Single(await catalog.QueryAsync());
+        Assert.Equal((DateSourceKind.FileModified, new DateTime(2015, 1, 2, 3, 4, 5, DateTimeKind.Utc).ToLocalTime()), (photo.DateSource, photo.CatalogDateLocal));
+
+        catalog.Settings.Current.DateStrategy = DateStrategy.Created;
+        await catalog.Indexer.ScanSourceAsync(source);
+        photo = Assert.Single(await catalog.QueryAsync());
+        Assert.Equal((DateSourceKind.FileCreated, File.GetCreationTime(path)), (photo.DateSource, photo.CatalogDateLocal));
+    }
+
+    [Fact]
+    public async Task ScanEndsReadyAndMarksFilesThatGoUnavailableUntilTheyReturn()
+    {
+        using var catalog = await TestCatalog.CreateAsync();
+        catalog.Write("a.txt");
+        string b = catalog.Write("sub/b.txt");
+        var reports = new List<IndexProgress>();
+        catalog.Indexer.ProgressChanged += (_, p) => { lock (reports) reports.Add(p); };
+
+        var source = await catalog.AddAndScanAsync();
+        var stored = Assert.Single(await catalog.Database.GetSourcesAsync());
+        Assert.Equal((SourceState.Ready, 2L), (stored.State, stored.IndexedCount));
+        Assert.Contains(reports, p => p.Completed && p.Found == 2 && p.Indexed == 2 && p.Errors == 0);
+
+        File.Delete(b);
+        await catalog.Indexer.ScanSourceAsync(source);
+        Assert.Equal(new[] { "a.txt" }, (await catalog.QueryAsync()).Select(f => f.Name));
+
+        catalog.Write("sub/b.txt");
+        await catalog.Indexer.ScanSourceAsync(source);
+        Assert.Equal(2, (await catalog.QueryAsync()).Count);
+    }
+
+    [Fact]
+    public async Task ScanAllSkipsDisabledSourcesAndMarksMissingRootsUnavailable()
+    {
+        using var catalog = await TestCatalog.CreateAsync();
+        catalog.Write("on/a.txt");
+        catalog.Write("off/b.txt");
+        var db = catalog.Database;
+        long on = await db.AddSourceAsync(Path.Combine(catalog.Folder, "on"), "On", null, false);
+        long off = await db.AddSourceAsync(Path.Combine(catalog.Folder, "off"), "Off", null, false);
+        long missing = await db.AddSourceAsync(Path.Combine(catalog.Folder, "missing"), "Missing", null, false);
+        await db.SetSourceEnabledAsync(off, false);
+
+        await catalog.Indexer.ScanAllAsync();
+
+        var states = (await db.GetSourcesAsync()).ToDictionary(s => s.Id, s => s.State);
+        Assert.Equal((SourceState.Ready, SourceState.NeedsReconcile, SourceState.Unavailable), (states[on], states[off], states[missing]));
+        Assert.Equal(new[] { "a.txt" }, (await catalog.QueryAsync()).Select(f => f.Name));
+    }
+
+    [Fact]
+    public async Task HiddenFilesAndFoldersFollowTheSettingAndUnclassifiedFilesAreNeverIndexed()
+    {
+        using var catalog = await TestCatalog.CreateAsync();
+        catalog.Write("shown.txt");
+        catalog.Write(".hidden.txt");
+        catalog.Write(".secret/inner.txt");
+        catalog.Write("data.xyz");
+
+        var source = await catalog.AddAndScanAsync();
+        Assert.Equal(new[] { "shown.txt" }, (await catalog.QueryAsync()).Select(f => f.Name));
+
+        catalog.Settings.Current.ExcludeSystemHiddenReparse = false;
+        await catalog.Indexer.ScanSourceAsync(source);
+        Assert.Equal(new[] { ".hidden.txt", "inner.txt", "shown.txt" }, (await catalog.QueryAsync(filter: new FilterState { Sort = SortMode.NameAsc })).Select(f => f.Name));
+    }
+
+    [Fact]
+    public async Task WatchedFolderPicksUpNewFilesAndDeletions()
+    {
+        using var catalog = await TestCatalog.CreateAsync();
+        await catalog.AddAndScanAsync();
+        await catalog.Watchers.StartAsync();
+
+        string path = catalog.Write("new.txt", "hello");
+        await TestCatalog.WaitUntilAsync(async () => (await catalog.QueryAsync()).Any(f => f.Name == "new.txt"));
+
+        File.Delete(path);
+        await TestCatalog.WaitUntilAsync(async () => (await catalog.QueryAsync()).Count == 0);
+    }
+
+    [Fact]
+    public async Task RenamedFileKeepsItsRowFavouriteAndTags()
+    {
+        using var catalog = await TestCatalog.CreateAsync();
+        string path = catalog.Write("before.txt");
+        var source = await catalog.AddAndScanAsync();
+        long id = Assert.Single(await catalog.QueryAsync()).Id;
+        await catalog.Database.SetFavoriteAsync(id, true);
+        await catalog.Database.AddTagAsync(id, "Trip");
+
+        File.Move(path, Path.Combine(catalog.Folder, "after.txt"));
+        await catalog.Indexer.ScanSourceAsync(source);
+
+        var file = Assert.Single(await catalog.QueryAsync());
+        Assert.Equal((id, "after.txt", true), (file.Id, file.Name, file.IsFavorite));
+        Assert.Equal(new[] { "Trip" }, await catalog.Database.GetTagsAsync(id));
     }
 }

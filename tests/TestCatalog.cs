@@ -58,6 +58,15 @@ public sealed class TestCatalog : IDisposable
         return source;
     }
 
+    /// <summary>
+    /// Polls until the condition holds, for at most 20 seconds.
+    /// </summary>
+    public static async Task WaitUntilAsync(Func<Task<bool>> condition)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); !await condition(); await Task.Delay(100))
+            Assert.True(DateTime.UtcNow < deadline, "The condition did not hold within 20 seconds.");
+    }
+
     public Task<List<CatalogFile>> QueryAsync(AppSection section = AppSection.All, FilterState? filter = null) =>
         Database.QueryFilesAsync(section, filter ?? new FilterState());
 
