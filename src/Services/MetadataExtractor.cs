@@ -22,7 +22,6 @@ public sealed class MetadataExtractor
 
     public async Task<ExtractedMetadata> ExtractAsync(string path, FileCategory category, FileInfo file, CancellationToken ct)
     {
-        ct.ThrowIfCancellationRequested();
         return category switch
         {
             FileCategory.Photo => ReadPhoto(path),
@@ -36,7 +35,7 @@ public sealed class MetadataExtractor
         var meta = new ExtractedMetadata();
         foreach (var dir in ImageMetadataReader.ReadMetadata(path))
         {
-            // The first directory that holds a size wins: a format's own header comes before Exif.
+            // The first directory that gives both a width and a height is kept.
             (int Width, int Height)? sizeTags = dir switch
             {
                 JpegDirectory => (JpegDirectory.TagImageWidth, JpegDirectory.TagImageHeight),
