@@ -33,4 +33,23 @@ public class SourceTests
         count.CommandText = "SELECT (SELECT COUNT(*) FROM files) + (SELECT COUNT(*) FROM file_fts)";
         Assert.Equal(0L, await count.ExecuteScalarAsync());
     }
+
+    [Fact]
+    public async Task ADatabaseFromAnEarlyBuildWithoutNativeIdColumnsStillOpens()
+    {
+        string dataRoot = Directory.CreateTempSubdirectory("mc-data-").FullName;
+        using (var early = await TestCatalog.CreateAsync(dataRoot))
+        {
+            await using var connection = new SqliteConnection("Data Source=" + early.Paths.Database);
+            await connection.OpenAsync();
+            await using var drop = connection.CreateCommand();
+            drop.CommandText = "DROP INDEX ix_files_native_id; ALTER TABLE files DROP COLUMN native_volume_serial; ALTER TABLE files DROP COLUMN native_file_id;";
+            await drop.ExecuteNonQueryAsync();
+        }
+
+        using var catalog = await TestCatalog.CreateAsync(dataRoot);
+        catalog.Write("notes.txt");
+        await catalog.AddAndScanAsync();
+        Assert.Single(await catalog.QueryAsync());
+    }
 }

@@ -88,7 +88,6 @@ CREATE INDEX IF NOT EXISTS ix_files_category_date ON files(category,catalog_date
 CREATE INDEX IF NOT EXISTS ix_files_source_date ON files(source_id,catalog_date_local DESC,id DESC);
 CREATE INDEX IF NOT EXISTS ix_files_ext ON files(extension);
 CREATE INDEX IF NOT EXISTS ix_files_name ON files(name_normalized);
-CREATE INDEX IF NOT EXISTS ix_files_native_id ON files(native_volume_serial,native_file_id);
 CREATE TABLE IF NOT EXISTS favorites(
  file_id INTEGER PRIMARY KEY REFERENCES files(id) ON DELETE CASCADE,
  added_utc TEXT NOT NULL
@@ -100,7 +99,8 @@ CREATE TABLE IF NOT EXISTS thumb_cache(file_id INTEGER NOT NULL REFERENCES files
         await cmd.ExecuteNonQueryAsync();
 
         // Lightweight migrations for early builds. Failures are intentionally ignored because SQLite has no
-        // universal ADD COLUMN IF NOT EXISTS in all environments.
+        // universal ADD COLUMN IF NOT EXISTS in all environments. The native id index is created here,
+        // after its columns exist, so an early database does not stop the batch above.
         await TryMigrationAsync(c, "ALTER TABLE files ADD COLUMN native_volume_serial TEXT NULL;");
         await TryMigrationAsync(c, "ALTER TABLE files ADD COLUMN native_file_id TEXT NULL;");
         await TryMigrationAsync(c, "CREATE INDEX IF NOT EXISTS ix_files_native_id ON files(native_volume_serial,native_file_id);");
