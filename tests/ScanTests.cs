@@ -114,9 +114,10 @@ public class ScanTests
     }
 
     [Fact]
-    public async Task WatchedFolderPicksUpNewFilesAndDeletions()
+    public async Task WatchedFolderPicksUpNewFilesDeletionsAndRenamedFolders()
     {
         using var catalog = await TestCatalog.CreateAsync();
+        catalog.Write(Path.Combine("album", "a.txt"));
         await catalog.AddAndScanAsync();
         await catalog.Watchers.StartAsync();
 
@@ -124,7 +125,10 @@ public class ScanTests
         await TestCatalog.WaitUntilAsync(async () => (await catalog.QueryAsync()).Any(f => f.Name == "new.txt"));
 
         File.Delete(path);
-        await TestCatalog.WaitUntilAsync(async () => (await catalog.QueryAsync()).Count == 0);
+        await TestCatalog.WaitUntilAsync(async () => (await catalog.QueryAsync()).Count == 1);
+
+        Directory.Move(Path.Combine(catalog.Folder, "album"), Path.Combine(catalog.Folder, "trip"));
+        await TestCatalog.WaitUntilAsync(async () => (await catalog.QueryAsync()).Select(f => f.RelativePath).SequenceEqual(new[] { Path.Combine("trip", "a.txt") }));
     }
 
     [Fact]

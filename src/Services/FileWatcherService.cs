@@ -6,7 +6,7 @@ namespace MediaCatalog.Services;
 
 /// <summary>
 /// Watches each enabled catalogue folder, re-indexing created, changed or renamed files after a
-/// pause and rescanning a folder on deletions or watcher errors.
+/// pause and rescanning a folder on deletions, renames or watcher errors.
 /// </summary>
 public sealed class FileWatcherService : IDisposable
 {
@@ -36,7 +36,9 @@ public sealed class FileWatcherService : IDisposable
                 };
                 w.Created += (_, e) => Queue(s, e.FullPath);
                 w.Changed += (_, e) => Queue(s, e.FullPath);
-                w.Renamed += (_, e) => Queue(s, e.FullPath);
+                // A rename also leaves the old path behind, and a renamed folder moves every file
+                // under it, so the source is reconciled as after a deletion.
+                w.Renamed += (_, e) => { Queue(s, e.FullPath); _ = ReconcileLater(s); };
                 // Deletions cannot be matched to one file, so the whole source is marked for
                 // reconciling and rescanned after 1.5 seconds.
                 w.Deleted += (_, e) => _ = ReconcileLater(s);
