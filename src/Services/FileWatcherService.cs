@@ -71,15 +71,16 @@ public sealed class FileWatcherService : IDisposable
             finally
             {
                 // Only the latest token may clear the entry; an older task must not remove the
-                // token a newer event just stored.
-                if (_debounce.TryGetValue(path, out var current) && current == cts) _debounce.TryRemove(path, out _);
+                // token a newer event just stored, so the removal is conditional on this token.
+                _debounce.TryRemove(new KeyValuePair<string, CancellationTokenSource>(path, cts));
                 cts.Dispose();
             }
         });
     }
     private async Task ReconcileLater(CatalogSource s)
     {
-        try { await Task.Delay(1500); await _db.SetSourceStateAsync(s.Id, SourceState.NeedsReconcile); await _indexer.ScanSourceAsync(s, default); } catch { }
+        try { await Task.Delay(1500); await _db.SetSourceStateAsync(s.Id, SourceState.NeedsReconcile); await _indexer.ScanSourceAsync(s, default); }
+        catch (Exception ex) { _logger.Warn($"Watcher reconcile failed: {s.RootPath} :: {ex.Message}"); }
     }
     private void DisposeWatchers()
     {
