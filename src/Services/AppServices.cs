@@ -29,6 +29,8 @@ namespace MediaCatalog.Services
 
         public WindowsFileIdentityService FileIdentity { get; }
 
+        private bool _videoHoverPreview;
+
         private AppServices(AppPaths paths, SimpleLogger logger, SettingsService settings, ThemeService theme, DatabaseService database, MediaProbeService probe, MetadataExtractor metadata, ThumbnailService thumbnails, IndexingService indexer, FileWatcherService watchers, FileActionService actions, WindowsFileIdentityService identity)
         {
             Paths = paths;
@@ -78,7 +80,9 @@ namespace MediaCatalog.Services
             ThumbnailService thumbnails = new ThumbnailService(paths, settings.Current, logger);
 
             // Hover previews are switched off whenever the thumbnail service reports video
-            // previews unavailable, overriding the loaded setting.
+            // previews unavailable, overriding the loaded setting for this session only: Dispose
+            // puts the loaded value back before saving.
+            bool videoHoverPreview = settings.Current.VideoHoverPreview;
             if (!thumbnails.VideoPreviewAvailable)
             {
                 settings.Current.VideoHoverPreview = false;
@@ -89,7 +93,7 @@ namespace MediaCatalog.Services
             FileWatcherService watchers = new FileWatcherService(indexer, db, settings, logger);
             FileActionService actions = new FileActionService();
 
-            AppServices services = new AppServices(paths, logger, settings, theme, db, probe, metadata, thumbnails, indexer, watchers, actions, identity);
+            AppServices services = new AppServices(paths, logger, settings, theme, db, probe, metadata, thumbnails, indexer, watchers, actions, identity) { _videoHoverPreview = videoHoverPreview };
 
             BootstrapDiagnostics.Write("AppServices: initializing theme.");
             // The theme is initialized only after every service exists, so a failure earlier
@@ -136,6 +140,11 @@ namespace MediaCatalog.Services
 
             try
             {
+                if (!Thumbnails.VideoPreviewAvailable)
+                {
+                    Settings.Current.VideoHoverPreview = _videoHoverPreview;
+                }
+
                 // The save is bounded to 1500, so closing the application does not wait on it
                 // indefinitely.
                 Settings.TrySaveOnExit(1500);
