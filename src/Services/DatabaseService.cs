@@ -251,7 +251,7 @@ RETURNING id;
         // The FTS row is deleted and then reinserted because file_fts has no key on file_id to
         // upsert against. An error here turns FTS off for the rest of the process but does not
         // abort the transaction, so the file row is still committed.
-        if(_ftsAvailable){try{await using var identityCmd=c.CreateCommand();identityCmd.Transaction=(SqliteTransaction)tx;identityCmd.CommandText="DELETE FROM file_fts WHERE file_id=$id; INSERT INTO file_fts(file_id,name,content) VALUES($id,$n,$c);";Add(identityCmd,"$id",id);Add(identityCmd,"$n",f.Name);Add(identityCmd,"$c",f.ContentText??"");await identityCmd.ExecuteNonQueryAsync();}catch(SqliteException ex){_ftsAvailable=false;_logger.Warn("FTS5 update disabled after an error. "+ex.Message);}}
+        if(_ftsAvailable){try{await using var fts=c.CreateCommand();fts.Transaction=(SqliteTransaction)tx;fts.CommandText="DELETE FROM file_fts WHERE file_id=$id; INSERT INTO file_fts(file_id,name,content) VALUES($id,$n,$c);";Add(fts,"$id",id);Add(fts,"$n",f.Name);Add(fts,"$c",f.ContentText??"");await fts.ExecuteNonQueryAsync();}catch(SqliteException ex){_ftsAvailable=false;_logger.Warn("FTS5 update disabled after an error. "+ex.Message);}}
         await tx.CommitAsync();return id;
     }
 
