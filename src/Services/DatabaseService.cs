@@ -247,7 +247,7 @@ RETURNING id;
         // file_fts receives the full ContentText below. Content search can therefore match text
         // beyond what the snippet shows.
         Add(cmd,"$sid",f.SourceId);Add(cmd,"$path",f.FullPath);Add(cmd,"$rel",f.RelativePath);Add(cmd,"$name",f.Name);Add(cmd,"$norm",Normalize(f.Name));Add(cmd,"$ext",f.Extension);Add(cmd,"$cat",(int)f.Category);Add(cmd,"$size",f.SizeBytes);Add(cmd,"$created",f.CreatedUtc.ToString("O"));Add(cmd,"$modified",f.ModifiedUtc.ToString("O"));Add(cmd,"$media",f.MediaDateLocal?.ToString("O"));Add(cmd,"$catalog",f.CatalogDateLocal.ToString("O"));Add(cmd,"$ds",(int)f.DateSource);Add(cmd,"$w",f.Width);Add(cmd,"$h",f.Height);Add(cmd,"$dur",f.DurationSeconds);Add(cmd,"$fps",f.FrameRate);Add(cmd,"$camera",f.Camera);Add(cmd,"$lens",f.Lens);Add(cmd,"$vc",f.VideoCodec);Add(cmd,"$ac",f.AudioCodec);Add(cmd,"$author",f.DocumentAuthor);Add(cmd,"$pages",f.PageCount);Add(cmd,"$preview",f.ContentText is { Length: > 2000 } ? f.ContentText[..2000] : f.ContentText);Add(cmd,"$cs",(int)f.ContentState);Add(cmd,"$scan",f.ScanId);Add(cmd,"$now",DateTime.UtcNow.ToString("O"));Add(cmd,"$nvs",f.NativeVolumeSerial);Add(cmd,"$nfi",f.NativeFileId);
-        var p=await cmd.ExecuteScalarAsync();var id=Convert.ToInt64(p,CultureInfo.InvariantCulture);
+        var id=Convert.ToInt64(await cmd.ExecuteScalarAsync(),CultureInfo.InvariantCulture);
         // The FTS row is deleted and then reinserted because file_fts has no key on file_id to
         // upsert against. An error here turns FTS off for the rest of the process but does not
         // abort the transaction, so the file row is still committed.
