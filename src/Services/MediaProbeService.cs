@@ -73,7 +73,7 @@ public sealed class MediaProbeService
             if (format.TryGetProperty("duration", out var pd) && double.TryParse(pd.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) duration = d;
             // RoundtripKind keeps a trailing Z as UTC, so ToLocalTime converts the date; a value
             // with no zone is treated as local by ToLocalTime.
-            if (format.TryGetProperty("tags", out var tags) && tags.TryGetProperty("creation_time", out var ct2) && DateTime.TryParse(ct2.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var cdt))
+            if (format.TryGetProperty("tags", out var tags) && tags.TryGetProperty("creation_time", out var creationTime) && DateTime.TryParse(creationTime.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var cdt))
                 dt = cdt.ToLocalTime();
         }
         return new ExtractedMetadata { Width = w, Height = h, DurationSeconds = duration, FrameRate = fps, VideoCodec = vc, AudioCodec = ac, MediaDateLocal = dt };
