@@ -145,7 +145,7 @@ namespace MediaCatalog.Services
                     Settings.Current.VideoHoverPreview = _videoHoverPreview;
                 }
 
-                // The save is bounded to 1500, so closing the application does not wait on it
+                // The save is bounded to 1500 ms, so closing the application does not wait on it
                 // indefinitely.
                 Settings.TrySaveOnExit(1500);
             }
