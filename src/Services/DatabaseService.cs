@@ -286,9 +286,9 @@ RETURNING id;
         if(!string.IsNullOrWhiteSpace(f.DurationBucket)&&section==AppSection.Videos)where.Add(f.DurationBucket switch{"<1 мин"=>"x.duration_seconds<60","1–5 мин"=>"x.duration_seconds>=60 AND x.duration_seconds<300","5–30 мин"=>"x.duration_seconds>=300 AND x.duration_seconds<1800",">30 мин"=>"x.duration_seconds>=1800",_=>"1=1"});
         bool hasSearch=!string.IsNullOrWhiteSpace(f.Search);
         // The search term is normalized the same way as name_normalized (NFKC plus upper-case), so
-        // "Ｆｏｏ" and "foo" both match "FOO"; a % or _ in it is escaped so it matches only itself. $qexact and $qprefix are bound here even though they
-        // are read only in the default sort, because the parameter names appear in ORDER BY only
-        // when hasSearch is true.
+        // "Ｆｏｏ" and "foo" both match "FOO"; a % or _ in it is escaped so it matches only itself.
+        // $qexact and $qprefix are bound here even though they are read only in the default sort,
+        // because the parameter names appear in ORDER BY only when hasSearch is true.
         if(hasSearch){var q=Normalize(f.Search);if(_ftsAvailable){where.Add("(x.name_normalized LIKE $q ESCAPE '\\' OR x.id IN (SELECT file_id FROM file_fts WHERE file_fts MATCH $fts))");Add(cmd,"$fts",EscapeFts(f.Search));}else where.Add("x.name_normalized LIKE $q ESCAPE '\\'");var like=q.Replace("\\","\\\\").Replace("%","\\%").Replace("_","\\_");Add(cmd,"$q","%"+like+"%");Add(cmd,"$qexact",q);Add(cmd,"$qprefix",like+"%");}
         // The default order with a search ranks an exact name first, then a prefix match, then a
         // substring match, then content-only hits. The id is the final key in every order so that
